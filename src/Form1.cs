@@ -3,6 +3,7 @@ namespace EllaTix_s_mod_manager
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Configuration;
     using System.IO;
     using System.IO.Compression;
     using System.Net;
@@ -46,7 +47,7 @@ namespace EllaTix_s_mod_manager
 
         private delegate void Upd();
 
-        private static string path = Path.Combine(Application.ExecutablePath.Remove(Application.ExecutablePath.LastIndexOf('\\')), "ModList.rml");
+        private static string path = Path.Combine(Path.GetDirectoryName(Application.ExecutablePath), "ModList.rml");
 
         private string MinecraftFolderPath;
 
@@ -112,7 +113,7 @@ namespace EllaTix_s_mod_manager
                 if (this.MinecraftFolderPath.Length == 0)
                 {
                     string currentDir = Directory.GetCurrentDirectory();
-                    this.MinecraftFolderPath = currentDir.Substring(0, currentDir.LastIndexOf('\\') + 1);
+                    this.MinecraftFolderPath = currentDir.Substring(0, currentDir.LastIndexOf(Path.DirectorySeparatorChar) + 1);
                 }
                 if (!Directory.Exists(this.MinecraftFolderPath))
                     _ = Directory.CreateDirectory(this.MinecraftFolderPath);
@@ -446,7 +447,7 @@ namespace EllaTix_s_mod_manager
             // Build files belong to the user and are neither checked nor deleted.
             files.RemoveAll(file => file.EndsWith(".rmc"));
 
-            WebClient client = new WebClient { BaseAddress = "https://raw.githubusercontent.com/CalsaTo/Minecraft-by-EllaTix/" + this.branch + "/" };
+            WebClient client = new WebClient { BaseAddress = ConfigurationManager.AppSettings["UpdateServer"] + this.branch + "/" };
 
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
             ServicePointManager.Expect100Continue = true;
@@ -471,7 +472,7 @@ namespace EllaTix_s_mod_manager
             files.ForEach(
                 delegate (string file)
                 {
-                    string path = file.Substring(this.MinecraftFolderPath.Length);
+                    string path = file.Substring(this.MinecraftFolderPath.Length).Replace(Path.DirectorySeparatorChar, '\\');
                     // A disabled file is compared under its enabled name, and a download
                     // overwrites it under its current name, so it stays disabled.
                     if (path[path.Length - 1] == '_')
@@ -518,8 +519,8 @@ namespace EllaTix_s_mod_manager
                 if (!this.IsInsideMinecraftFolder(path) ||
                     !this.IsInsideMinecraftFolder(Path.Combine(this.MinecraftFolderPath, path)))
                     continue;
-                if (!Directory.Exists(path.Remove(path.LastIndexOf('\\'))))
-                    _ = Directory.CreateDirectory(path.Remove(path.LastIndexOf('\\')));
+                if (!Directory.Exists(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar }))))
+                    _ = Directory.CreateDirectory(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar })));
                 client.DownloadFile(key, Path.Combine(this.MinecraftFolderPath, path));
                 this.Invoke(upd);
             }
@@ -565,6 +566,8 @@ namespace EllaTix_s_mod_manager
             {
                 this.SetList();
                 _ = Process.Start(Application.ExecutablePath);
+                // The update is over, so the closing below is no longer refused.
+                this.thread = null;
                 Application.Exit();
             }));
         }
