@@ -75,13 +75,14 @@ namespace EllaTix_s_mod_manager
             try
             {
                 // Opening minecraft.jar for writing fails while another process holds it, such as
-                // a running game, and then the tool exits rather than swap archives under it.
+                // a running game, and then the tool exits rather than swap archives under it: no
+                // message loop runs yet to exit, so the form closes as soon as it loads.
                 if (File.Exists(Path.Combine(this.MinecraftFolderPath, "bin", "minecraft.jar")))
                     File.OpenWrite(Path.Combine(this.MinecraftFolderPath, "bin", "minecraft.jar")).Dispose();
             }
             catch
             {
-                Application.Exit();
+                this.Load += delegate { this.Close(); };
             }
 
             if (file.EndsWith(".rmc"))
@@ -403,7 +404,8 @@ namespace EllaTix_s_mod_manager
                 {
                     Stream Reader = entry.Open();
                     skin = new byte [entry.Length];
-                    _ = Reader.Read(skin, 0, skin.Length);
+                    // One Read may return only part of the entry, so it is read to its end.
+                    skin = new BinaryReader(Reader).ReadBytes(skin.Length);
                     Reader.Dispose();
                     Archive.Dispose();
                     Archive = ZipFile.Open(UtilMod.FileName, ZipArchiveMode.Update);
@@ -413,132 +415,143 @@ namespace EllaTix_s_mod_manager
                 Archive.Dispose();
             }
 
-            List<string> files = new List<string>();
-            if (Directory.Exists(Path.Combine(this.MinecraftFolderPath, "mods")))
-                files.AddRange(Directory.GetFiles(Path.Combine(this.MinecraftFolderPath, "mods")));
-            if (File.Exists(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix.exe")))
-                files.Add(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix.exe"));
-            if (File.Exists(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix server.jar")))
-                files.Add(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix server.jar"));
-            List<string> dirs = new List<string>
+            // The skin is held only in memory until it is written back, so that is done even when
+            // a download or a file fails.
+            string[] lines;
+            try
             {
-                Path.Combine(this.MinecraftFolderPath, "bin"),
-                Path.Combine(this.MinecraftFolderPath, "config"),
-                Path.Combine(this.MinecraftFolderPath, "coremods"),
-                Path.Combine(this.MinecraftFolderPath, "Flan"),
-                Path.Combine(this.MinecraftFolderPath, "lib"),
-                Path.Combine(this.MinecraftFolderPath, "Mod manager"),
-                Path.Combine(this.MinecraftFolderPath, "resources"),
-                Path.Combine(this.MinecraftFolderPath, "plugins")
-            };
-
-            // Subfolders are inserted right after their parent and visited in turn, so the whole
-            // tree gets listed; a missing folder is removed and the index stepped back so the next
-            // one is not skipped.
-            for (int i = 0; i < dirs.Count; i++)
-            {
-                if (Directory.Exists(dirs[i]))
-                    dirs.InsertRange(i + 1, Directory.GetDirectories(dirs[i]));
-                else
-                    dirs.RemoveAt(i--);
-            }
-            dirs.ForEach(dir => files.AddRange(Directory.GetFiles(dir)));
-
-            // Build files belong to the user and are neither checked nor deleted.
-            files.RemoveAll(file => file.EndsWith(".rmc"));
-
-            WebClient client = new WebClient { BaseAddress = ConfigurationManager.AppSettings["UpdateServer"] + this.branch + "/" };
-
-            ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
-            ServicePointManager.Expect100Continue = true;
-            // The hash list alternates a relative path line and its hash line; an unpaired last
-            // line is ignored.
-            string[] lines = Encoding.UTF8.GetString(client.DownloadData("hashes")).Split('\n');
-
-            Dictionary<string, string> hashes = new Dictionary<string, string>();
-            for (int i = 0; i < lines.Length - 1; i += 2)
-                hashes.Add(lines[i], lines[i + 1]);
-            // minecraft.jar is produced locally by ApplyMinecraftJar, so it is neither checked nor
-            // downloaded.
-            hashes.Remove(@"bin\minecraft.jar");
-
-            SHA256 SHA256 = SHA256.Create();
-
-            // Each checked file and each remaining download adds one step, so the maximum uses the
-            // larger of the two counts.
-            this.Invoke(new Upd(() => this.progressBar1.Maximum = Math.Max(hashes.Count, files.Count)));
-            Upd upd = new Upd(() => this.progressBar1.Increment(1));
-
-            files.ForEach(
-                delegate (string file)
+                List<string> files = new List<string>();
+                if (Directory.Exists(Path.Combine(this.MinecraftFolderPath, "mods")))
+                    files.AddRange(Directory.GetFiles(Path.Combine(this.MinecraftFolderPath, "mods")));
+                if (File.Exists(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix.exe")))
+                    files.Add(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix.exe"));
+                if (File.Exists(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix server.jar")))
+                    files.Add(Path.Combine(this.MinecraftFolderPath, "Minecraft by EllaTix server.jar"));
+                List<string> dirs = new List<string>
                 {
-                    string path = file.Substring(this.MinecraftFolderPath.Length).Replace(Path.DirectorySeparatorChar, '\\');
-                    // A disabled file is compared under its enabled name, and a download
-                    // overwrites it under its current name, so it stays disabled.
-                    if (path[path.Length - 1] == '_')
-                        path = path.Remove(path.Length - 1);
-                    this.Invoke(new Upd(() => this.label1.Text = "Проверка " + path));
-                    if (hashes.ContainsKey(path))
-                    {
-                        FileStream stream = File.OpenRead(file);
-                        // Uppercase hex with no separators, for example bytes 0A 1F give "0A1F".
-                        string hash = BitConverter.ToString(SHA256.ComputeHash(stream)).Replace("-", string.Empty);
-                        stream.Dispose();
-                        if (hash != hashes[path])
-                        {
-                            this.Invoke(new Upd(() => this.label1.Text = "Скачивание " + path));
-                            try
-                            {
-                                client.DownloadFile(path, file);
-                            }
-                            catch
-                            {
-                                File.Move(file, file + ".old");
-                                client.DownloadFile(path, file);
-                            }
-                        }
-                        // Entries left in the dictionary afterwards are files missing locally.
-                        hashes.Remove(path);
-                        this.Invoke(upd);
-                    }
+                    Path.Combine(this.MinecraftFolderPath, "bin"),
+                    Path.Combine(this.MinecraftFolderPath, "config"),
+                    Path.Combine(this.MinecraftFolderPath, "coremods"),
+                    Path.Combine(this.MinecraftFolderPath, "Flan"),
+                    Path.Combine(this.MinecraftFolderPath, "lib"),
+                    Path.Combine(this.MinecraftFolderPath, "Mod manager"),
+                    Path.Combine(this.MinecraftFolderPath, "resources"),
+                    Path.Combine(this.MinecraftFolderPath, "plugins")
+                };
+
+                // Subfolders are inserted right after their parent and visited in turn, so the whole
+                // tree gets listed; a missing folder is removed and the index stepped back so the next
+                // one is not skipped.
+                for (int i = 0; i < dirs.Count; i++)
+                {
+                    if (Directory.Exists(dirs[i]))
+                        dirs.InsertRange(i + 1, Directory.GetDirectories(dirs[i]));
                     else
+                        dirs.RemoveAt(i--);
+                }
+                dirs.ForEach(dir => files.AddRange(Directory.GetFiles(dir)));
+
+                // Build files belong to the user and are neither checked nor deleted.
+                files.RemoveAll(file => file.EndsWith(".rmc"));
+
+                WebClient client = new WebClient { BaseAddress = ConfigurationManager.AppSettings["UpdateServer"] + this.branch + "/" };
+
+                ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+                ServicePointManager.Expect100Continue = true;
+                // The hash list alternates a relative path line and its hash line; an unpaired last
+                // line is ignored.
+                lines = Encoding.UTF8.GetString(client.DownloadData("hashes")).Split('\n');
+
+                Dictionary<string, string> hashes = new Dictionary<string, string>();
+                for (int i = 0; i < lines.Length - 1; i += 2)
+                    hashes.Add(lines[i], lines[i + 1]);
+                // minecraft.jar is produced locally by ApplyMinecraftJar, so it is neither checked nor
+                // downloaded.
+                hashes.Remove(@"bin\minecraft.jar");
+
+                SHA256 SHA256 = SHA256.Create();
+
+                // Each checked file and each remaining download adds one step, so the maximum uses the
+                // larger of the two counts.
+                this.Invoke(new Upd(() => this.progressBar1.Maximum = Math.Max(hashes.Count, files.Count)));
+                Upd upd = new Upd(() => this.progressBar1.Increment(1));
+
+                files.ForEach(
+                    delegate (string file)
                     {
-                        this.Invoke(new Upd(() => this.label1.Text = "Удаление " + path));
-                        File.Delete(Path.Combine(this.MinecraftFolderPath, path));
-                    }
-                });
+                        string path = file.Substring(this.MinecraftFolderPath.Length).Replace(Path.DirectorySeparatorChar, '\\');
+                        // A disabled file is compared under its enabled name, and a download
+                        // overwrites it under its current name, so it stays disabled.
+                        if (path[path.Length - 1] == '_')
+                            path = path.Remove(path.Length - 1);
+                        this.Invoke(new Upd(() => this.label1.Text = "Проверка " + path));
+                        if (hashes.ContainsKey(path))
+                        {
+                            FileStream stream = File.OpenRead(file);
+                            // Uppercase hex with no separators, for example bytes 0A 1F give "0A1F".
+                            string hash = BitConverter.ToString(SHA256.ComputeHash(stream)).Replace("-", string.Empty);
+                            stream.Dispose();
+                            if (hash != hashes[path])
+                            {
+                                this.Invoke(new Upd(() => this.label1.Text = "Скачивание " + path));
+                                try
+                                {
+                                    client.DownloadFile(path, file);
+                                }
+                                catch
+                                {
+                                    File.Move(file, file + ".old");
+                                    client.DownloadFile(path, file);
+                                }
+                            }
+                            // Entries left in the dictionary afterwards are files missing locally.
+                            hashes.Remove(path);
+                            this.Invoke(upd);
+                        }
+                        else
+                        {
+                            this.Invoke(new Upd(() => this.label1.Text = "Удаление " + path));
+                            File.Delete(file);
+                        }
+                    });
 
-            SHA256.Dispose();
+                SHA256.Dispose();
 
-            foreach (string key in hashes.Keys)
-            {
-                this.Invoke(new Upd(() => this.label1.Text = "Скачивание " + key));
-                string path = Path.Combine(this.MinecraftFolderPath, key);
-                // Keys come from the server and are only written when they resolve inside the game
-                // folder.
-                if (!this.IsInsideMinecraftFolder(path) ||
-                    !this.IsInsideMinecraftFolder(Path.Combine(this.MinecraftFolderPath, path)))
-                    continue;
-                if (!Directory.Exists(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar }))))
-                    _ = Directory.CreateDirectory(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar })));
-                client.DownloadFile(key, Path.Combine(this.MinecraftFolderPath, path));
-                this.Invoke(upd);
+                foreach (string key in hashes.Keys)
+                {
+                    this.Invoke(new Upd(() => this.label1.Text = "Скачивание " + key));
+                    string path = Path.Combine(this.MinecraftFolderPath, key);
+                    // Keys come from the server and are only written when they resolve inside the game
+                    // folder.
+                    if (!this.IsInsideMinecraftFolder(path) ||
+                        !this.IsInsideMinecraftFolder(Path.Combine(this.MinecraftFolderPath, path)))
+                        continue;
+                    if (!Directory.Exists(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar }))))
+                        _ = Directory.CreateDirectory(path.Remove(path.LastIndexOfAny(new[] { '\\', Path.DirectorySeparatorChar })));
+                    client.DownloadFile(key, Path.Combine(this.MinecraftFolderPath, path));
+                    this.Invoke(upd);
+                }
+
+                client.Dispose();
             }
-
-            client.Dispose();
-
-            if (skin != null)
+            finally
             {
-                ZipArchive Archive = ZipFile.Open(UtilMod.FileName, ZipArchiveMode.Update);
-                Archive.GetEntry("CalsaTo/textures/skin.png")?.Delete();
-                Stream Writer = Archive.CreateEntry("CalsaTo/textures/skin.png").Open();
-                Writer.Write(skin, 0, skin.Length);
-                Writer.Dispose();
-                Archive.Dispose();
+                if (skin != null)
+                {
+                    ZipArchive Archive = ZipFile.Open(UtilMod.FileName, ZipArchiveMode.Update);
+                    Archive.GetEntry("CalsaTo/textures/skin.png")?.Delete();
+                    Stream Writer = Archive.CreateEntry("CalsaTo/textures/skin.png").Open();
+                    Writer.Write(skin, 0, skin.Length);
+                    Writer.Dispose();
+                    Archive.Dispose();
+                }
             }
 
             string modsPath = Path.Combine(this.MinecraftFolderPath, "Mod manager\\ModList.rml");
             lines = File.ReadAllLines(modsPath);
+            // Applying first renames files by the current state and picks the game archive, so the
+            // list read from the game folder is written back with the names now on disk.
+            this.ApplyButton_Click(null, null);
             List<string> newLines = new List<string> { this.MinecraftFolderPath, this.branch };
             for (int i = 2; i < lines.Length - 2; i += 3)
             {
@@ -556,9 +569,6 @@ namespace EllaTix_s_mod_manager
                     newLines.Add(mod.IsEnabled.ToString());
                 }
             }
-            // Applying again renames files by the current state and picks the game archive, and
-            // the list read from the game folder is then written back.
-            this.ApplyButton_Click(null, null);
             File.WriteAllLines(modsPath, newLines);
 
             // The tool starts itself again so the updated files are used.

@@ -378,6 +378,8 @@ namespace EllaTix_s_mod_manager.Tests
             {
                 System.Threading.Thread.Sleep(1000);
                 Form1 form = Open(this.list);
+                // Switched off but not applied: the update applies it, and the list names the file.
+                Get<CheckedListBox>(form, "ModList").SetItemChecked(1, false);
                 Click(form, "UpdateButton");
                 // While the update runs the window refuses to close.
                 form.Close();
@@ -395,7 +397,7 @@ namespace EllaTix_s_mod_manager.Tests
                 process.Kill();
             }
 
-            Assert.Equal("new a", File.ReadAllText(this.Game("mods/a.jar")));
+            Assert.Equal("new a", File.ReadAllText(this.Game("mods/a.jar_")));
             Assert.Equal("new b", File.ReadAllText(this.Game("mods/b.jar_")));
             Assert.False(File.Exists(this.Game("mods/b.jar")));
             Assert.False(File.Exists(this.Game("mods/gone.jar")));
@@ -405,7 +407,7 @@ namespace EllaTix_s_mod_manager.Tests
             Assert.NotNull(Entry(this.Game("mods/util.jar"), "CalsaTo/new.txt"));
             Assert.Equal(Bytes(30000, 3), Entry(this.Game("mods/util.jar"), Skin));
             Assert.Equal(new[] { this.game, "master",
-                "A", "mods\\a.jar", "True",
+                "A", "mods\\a.jar_", "False",
                 "B", "mods\\b.jar_", "False",
                 Util, "mods\\util.jar", "True",
                 "N", "mods\\n.jar", "True" }, File.ReadAllLines(this.list));
