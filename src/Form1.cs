@@ -17,8 +17,8 @@ namespace EllaTix_s_mod_manager
     public partial class Form1 : Form
     {
         /// <summary>
-        /// One add-on entry. Enabling pulls in everything in DependiveBy, the mods this one needs.
-        /// Disabling pulls down everything in DependiveMods, the mods that need this one.
+        /// One add-on entry. Enabling pulls in everything in Dependencies, the mods this one needs.
+        /// Disabling pulls down everything in Dependents, the mods that need this one.
         /// </summary>
         private class Mod
         {
@@ -28,7 +28,7 @@ namespace EllaTix_s_mod_manager
             public void Enable()
             {
                 this.IsEnabled = true;
-                this.DependiveBy.ForEach(delegate(Mod mod)
+                this.Dependencies.ForEach(delegate(Mod mod)
                 {
                     mod.Enable();
                 });
@@ -36,13 +36,13 @@ namespace EllaTix_s_mod_manager
             public void Disable()
             {
                 this.IsEnabled = false;
-                this.DependiveMods.ForEach(delegate(Mod mod)
+                this.Dependents.ForEach(delegate(Mod mod)
                 {
                     mod.Disable();
                 });
             }
-            public List<Mod> DependiveMods = new List<Mod>();
-            public List<Mod> DependiveBy = new List<Mod>();
+            public List<Mod> Dependents = new List<Mod>();
+            public List<Mod> Dependencies = new List<Mod>();
         }
 
         private delegate void Upd();
@@ -141,23 +141,23 @@ namespace EllaTix_s_mod_manager
                     if (mod.Name.IndexOf('(') == -1)
                         return;
                     string n = mod.Name.Remove(0, mod.Name.IndexOf('(') + 1);
-                    List<string> DepByString = new List<string>(n.Substring(0, n.Length - 1).Split(','));
-                    DepByString.ForEach(delegate (string DepBy)
+                    List<string> DependencyNames = new List<string>(n.Substring(0, n.Length - 1).Split(','));
+                    DependencyNames.ForEach(delegate (string DependencyName)
                     {
-                        List<Mod> DepBys = Mods.FindAll(delegate (Mod m)
+                        List<Mod> Dependencies = Mods.FindAll(delegate (Mod m)
                         {
                             // A mod without parentheses matches by full name; one with them
                             // matches by the text before " (", so "Shaders (OptiFine)" is found as
                             // "Shaders".
-                            if (m.Name.IndexOf('(') == -1 && m.Name == DepBy.TrimStart())
+                            if (m.Name.IndexOf('(') == -1 && m.Name == DependencyName.TrimStart())
                                 return true;
                             else
-                                return m.Name.IndexOf('(') != -1 && m.Name.Remove(m.Name.IndexOf('(') - 1) == DepBy.TrimStart();
+                                return m.Name.IndexOf('(') != -1 && m.Name.Remove(m.Name.IndexOf('(') - 1) == DependencyName.TrimStart();
                         });
-                        mod.DependiveBy.AddRange(DepBys);
-                        DepBys.ForEach(delegate (Mod m)
+                        mod.Dependencies.AddRange(Dependencies);
+                        Dependencies.ForEach(delegate (Mod m)
                         {
-                            m.DependiveMods.Add(mod);
+                            m.Dependents.Add(mod);
                         });
                     });
                 });
