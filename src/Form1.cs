@@ -125,7 +125,7 @@ namespace EllaTix_s_mod_manager
                 // and an incomplete tail is ignored.
                 for (int i = 2; i < Lines.Length - 2; i += 3)
                 {
-                    Form1.Mod mod = new Mod
+                    Mod mod = new Mod
                     {
                         Name = Lines[i],
                         FileName = Lines[i + 1] == "In minecraft.jar" ?
@@ -383,7 +383,7 @@ namespace EllaTix_s_mod_manager
                 this.SkinButton.Enabled =
                 this.OpenButton.Enabled =
                 this.CreateButton.Enabled = false;
-            this.thread = new Thread(new ThreadStart(this.UpdateFiles));
+            this.thread = new Thread(this.UpdateFiles);
             this.thread.Start();
         }
 
@@ -403,9 +403,8 @@ namespace EllaTix_s_mod_manager
                 if (entry != null)
                 {
                     Stream Reader = entry.Open();
-                    skin = new byte [entry.Length];
                     // One Read may return only part of the entry, so it is read to its end.
-                    skin = new BinaryReader(Reader).ReadBytes(skin.Length);
+                    skin = new BinaryReader(Reader).ReadBytes((int)entry.Length);
                     Reader.Dispose();
                     Archive.Dispose();
                     Archive = ZipFile.Open(UtilMod.FileName, ZipArchiveMode.Update);
